@@ -1,7 +1,6 @@
 using InTheHand.Net;
 using InTheHand.Net.Bluetooth;
 using InTheHand.Net.Sockets;
-using InTheHand.Windows.Forms;
 using Npgsql;
 using System;
 using System.Linq;
