@@ -76,10 +76,7 @@ namespace Sharpimeter.Tests
                 onyx.Read();
                 Assert.True(onyx.Disconnect());
 
-                List<string> expected = new List<string> { "start" };
-                expected.AddRange(ExampleReadings);
-                expected.Add("end");
-                Assert.Equal(expected, events);
+                Assert.Equal(new[] { "start" }.Concat(ExampleReadings).Append("end"), events);
             }
             finally
             {
@@ -129,15 +126,6 @@ namespace Sharpimeter.Tests
             }
         }
 
-        private static string[] Values(Config conf)
-        {
-            return new[]
-            {
-                conf.GetMacAddress(), conf.GetPincode(), conf.GetDatabaseAddress(), conf.GetDatabasePort(),
-                conf.GetDatabaseUsername(), conf.GetDatabaseName(), conf.GetDatabasePassword(), conf.GetPatientID()
-            };
-        }
-
         [Fact]
         public async Task PairingNeedsTheRightPinAndConnectWaitsForTheDevice()
         {
@@ -179,6 +167,15 @@ namespace Sharpimeter.Tests
 
             Assert.Equal(new byte[] { 19, 3, 4, 5, 6, 7 }, bytes);
             Assert.Equal(date, onyx.ConvertBytesToDate(bytes));
+        }
+
+        private static string[] Values(Config conf)
+        {
+            return new[]
+            {
+                conf.GetMacAddress(), conf.GetPincode(), conf.GetDatabaseAddress(), conf.GetDatabasePort(),
+                conf.GetDatabaseUsername(), conf.GetDatabaseName(), conf.GetDatabasePassword(), conf.GetPatientID()
+            };
         }
 
         private static int FreePort()
