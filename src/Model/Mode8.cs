@@ -34,10 +34,11 @@ namespace Sharpimeter.Model
                 byte[] tempData;
                 while (true)
                 {
-                    // Each frame from the device is four bytes; a fresh buffer keeps a short read
-                    // from leaving stale bytes behind.
+                    // Each frame from the device is four bytes and may arrive in pieces, so the read
+                    // waits for all four; a fresh buffer leaves zero the bytes that a closed link
+                    // never sent.
                     tempData = new byte[4];
-                    PeerStream.Read(tempData, 0, 4);
+                    PeerStream.ReadAtLeast(tempData, 4, false);
 
                     // An all-zero frame ends the session and returns control to the caller, which
                     // disconnects.

@@ -1,7 +1,8 @@
 // Stand-in for the Onyx II pulse oximeter, a device that is not rebuilt here. Usage: OnyxStandIn PORT FRAMES.
 // It listens on 127.0.0.1:PORT as the device's serial port; for each connection it reads the 6-byte
-// request, answers the mode-8 request with 06 and sends the frames of the text file FRAMES (one 4-byte
-// frame a line in hex, '#' starts a comment), then closes the link. Any other request gets 15.
+// request, answers the mode-8 request with 06 and sends the frames of the text file FRAMES (one write a
+// line in hex: a 4-byte frame or a piece of one, '#' starts a comment), then closes the link. Any other
+// request gets 15.
 using System;
 using System.IO;
 using System.Linq;
@@ -41,7 +42,7 @@ namespace OnyxStandIn
                         stream.WriteByte(0x15);
                         continue;
                     }
-                    Console.WriteLine("Mode 8 requested, sending " + frames.Length + " frames");
+                    Console.WriteLine("Mode 8 requested, sending " + frames.Length + " lines of frames");
                     stream.WriteByte(0x06);
                     foreach (byte[] frame in frames)
                     {

@@ -22,7 +22,7 @@ namespace Sharpimeter.Tests
         // The example frames as Mode8 decodes them: pulse, SpO2, weak-signal flag.
         private static readonly string[] ExampleReadings =
         {
-            "72 98 False", "74 97 False", "133 96 False", "70 98 False", "68 95 True"
+            "72 98 False", "74 97 False", "75 96 False", "133 96 False", "70 98 False", "68 95 True"
         };
 
         [Fact]
@@ -42,13 +42,13 @@ namespace Sharpimeter.Tests
             {
                 // Two sessions: the program reconnects 7 s after the first one ends.
                 List<string> rows = new List<string>();
-                for (int i = 0; i < 120 && rows.Count < 10; i++)
+                for (int i = 0; i < 120 && rows.Count < 12; i++)
                 {
                     Thread.Sleep(500);
                     rows = Rows("patient_id || ' ' || pulse || ' ' || spo || ' ' || initcap(good_reading::text)", lastId);
                 }
                 Assert.Equal(ExampleReadings.Concat(ExampleReadings).Select(reading => conf.GetPatientID() + " " + reading),
-                    rows.Take(10));
+                    rows.Take(12));
             }
             finally
             {
