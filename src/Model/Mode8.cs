@@ -36,9 +36,16 @@ namespace Sharpimeter.Model
                 {
                     // Each frame from the device is four bytes and may arrive in pieces, so the read
                     // waits for all four; a fresh buffer leaves zero the bytes that a closed link
-                    // never sent.
+                    // never sent. A link broken mid-session ends it as a closed one does.
                     tempData = new byte[4];
-                    PeerStream.ReadAtLeast(tempData, 4, false);
+                    try
+                    {
+                        PeerStream.ReadAtLeast(tempData, 4, false);
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        break;
+                    }
 
                     // An all-zero frame ends the session and returns control to the caller, which
                     // disconnects.
