@@ -172,7 +172,7 @@ namespace Sharpimeter.Model
         }
 
         public bool IsPaired(){
-            return Client.Authenticate;
+            return GetRemembered();
         }
 
         /// <summary>

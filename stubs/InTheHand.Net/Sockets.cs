@@ -48,7 +48,6 @@ namespace InTheHand.Net.Sockets
     public class BluetoothClient
     {
         private TcpClient Link;
-        private BluetoothAddress Remote;
 
         public BluetoothDeviceInfo[] DiscoverDevices()
         {
@@ -67,18 +66,12 @@ namespace InTheHand.Net.Sockets
             }
             Close();
             Link = new TcpClient();
-            Remote = device.DeviceAddress;
             Link.Connect(IPAddress.Loopback, device.Port);
         }
 
         public bool Connected
         {
             get { return Link != null && Link.Connected; }
-        }
-
-        public bool Authenticate
-        {
-            get { return Connected && BluetoothSecurity.IsPaired(Remote); }
         }
 
         public NetworkStream GetStream()

@@ -136,6 +136,7 @@ namespace Sharpimeter.Tests
             OnyxII onyx = new OnyxII("00:1C:05:00:00:03", "2222");
             Assert.True(onyx.Pair());
             Assert.True(onyx.GetRemembered());
+            Assert.True(onyx.IsPaired());
 
             // Nothing listens yet: Connect keeps retrying until the device does.
             Task<bool> connect = Task.Run(onyx.Connect);
