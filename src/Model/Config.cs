@@ -26,7 +26,7 @@ namespace Sharpimeter.Model
         public void ReadValues ()
         {
             // Read values from xml-file -> config.xml
-            XmlTextReader reader = new XmlTextReader("config.xml");
+            using XmlTextReader reader = new XmlTextReader("config.xml");
             reader.XmlResolver = null;
 
             // If the file is absent every field stays null and all getters return null.
