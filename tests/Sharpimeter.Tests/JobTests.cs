@@ -42,13 +42,13 @@ namespace Sharpimeter.Tests
             {
                 // Two sessions: the program reconnects 7 s after the first one ends.
                 List<string> rows = new List<string>();
-                for (int i = 0; i < 120 && rows.Count < 12; i++)
+                for (int i = 0; i < 120 && rows.Count < 2 * ExampleReadings.Length; i++)
                 {
                     Thread.Sleep(500);
                     rows = Rows("patient_id || ' ' || pulse || ' ' || spo || ' ' || initcap(good_reading::text)", lastId);
                 }
                 Assert.Equal(ExampleReadings.Concat(ExampleReadings).Select(reading => conf.GetPatientID() + " " + reading),
-                    rows.Take(12));
+                    rows.Take(2 * ExampleReadings.Length));
             }
             finally
             {
