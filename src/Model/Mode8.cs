@@ -140,7 +140,7 @@ namespace Sharpimeter.Model
         private int ExtractPulse(byte[] data)
         {
             //Pulse
-            int pulse = Convert.ToInt32(data[1]);
+            int pulse = data[1];
             if (isBitSet(data[0], 1))
                 pulse += 128;
             if (isBitSet(data[0], 2))
@@ -153,7 +153,7 @@ namespace Sharpimeter.Model
         /// <returns>SPO2 value</returns>
         private int ExtractO2(byte[] data)
         {
-            return Convert.ToInt32(data[2]);
+            return data[2];
         }
         /// <summary>
         ///Bit 0 represents the sensor?s battery condition. A value of 1 indicates that the battery is low.

@@ -213,12 +213,12 @@ namespace Sharpimeter.Model
         {
             // Byte 0 is years after 2000, so 0x13 gives 2019; invalid month or day values throw.
             return new DateTime(
-                2000 + Convert.ToInt16(bytestream[0]),
-                Convert.ToInt16(bytestream[1]),
-                Convert.ToInt16(bytestream[2]),
-                Convert.ToInt16(bytestream[3]),
-                Convert.ToInt16(bytestream[4]),
-                Convert.ToInt16(bytestream[5]));
+                2000 + bytestream[0],
+                bytestream[1],
+                bytestream[2],
+                bytestream[3],
+                bytestream[4],
+                bytestream[5]);
         }
         /// <summary>
         /// Converts a date to six bytes (year since 2000, month, day, hour, minute, second)
@@ -295,7 +295,7 @@ namespace Sharpimeter.Model
                 Console.WriteLine("Error: {0}", e.ToString());
             }
 
-            Console.WriteLine("Time {0}, Pulse {1}, SpO {2}, Kvalitet {3}", reading.Time.ToString("yyyy-MM-dd H:mm:ss"), reading.Pulse, reading.SpO, reading.GoodReading.ToString());
+            Console.WriteLine("Time {0}, Pulse {1}, SpO {2}, Kvalitet {3}", reading.Time.ToString("yyyy-MM-dd H:mm:ss"), reading.Pulse, reading.SpO, reading.GoodReading);
         }
 
     }
