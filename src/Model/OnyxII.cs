@@ -144,8 +144,7 @@ namespace Sharpimeter.Model
         /// <returns>True if the device is remembered</returns>
         public bool GetRemembered()
         {
-            BluetoothDeviceInfo test = new BluetoothDeviceInfo(this.MacAdress); 
-            return test.Remembered;
+            return new BluetoothDeviceInfo(MacAdress).Remembered;
         }
         public bool Disconnect()
         {
@@ -162,8 +161,7 @@ namespace Sharpimeter.Model
         public bool UnPair()
         {
             BluetoothSecurity.RemoveDevice(MacAdress);
-            BluetoothDeviceInfo test = new BluetoothDeviceInfo(this.MacAdress);
-            return !test.Remembered;
+            return !new BluetoothDeviceInfo(MacAdress).Remembered;
         }
 
         public DateTime SetTime()
