@@ -9,10 +9,10 @@ namespace Sharpimeter
 		{
             // läs config från config.xml
 
-            Model.OnyxII Device;
+            OnyxII Device;
             // Config is read once here for the device address and PIN; database settings are read
             // separately.
-            Model.Config conf = new Model.Config();
+            Config conf = new Config();
 
 
             Console.WriteLine("Start program");

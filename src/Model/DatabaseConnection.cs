@@ -15,7 +15,7 @@ namespace Sharpimeter.Model
             {
                 if (instance == null)
                 {
-                    Sharpimeter.Model.Config conf = new Sharpimeter.Model.Config();
+                    Config conf = new Config();
                     string DatabaseUri = string.Format(
                         "Server={0};Port={1};User Id={2};Password={3};Database={4};",
                         conf.GetDatabaseAddress(),

@@ -275,7 +275,7 @@ namespace Sharpimeter.Model
             try
             {
                 // Config is reread from disk for every reading to get the patient ID.
-                Sharpimeter.Model.Config conf = new Sharpimeter.Model.Config();
+                Config conf = new Config();
                 //Create command
                 NpgsqlCommand cmd = new NpgsqlCommand();
 
